@@ -1,0 +1,9 @@
+namespace Beware_of_the_Penguins
+{
+	public enum LoadState
+	{
+		NotLoaded,
+		Loading,
+		Loaded
+	}
+}
