@@ -16,4 +16,4 @@ $sudo ln -sf /usr/bin/ffprobe /usr/local/bin/mgcb-ffprobe
 # The content builder's own libassimp needs a newer glibc than Debian 12 has: use Debian's.
 dotnet tool restore
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
-ln -sf "$(ls /usr/lib/*/libassimp.so.5 | head -n 1)" "${packages}dotnet-mgcb/3.8.3/tools/net8.0/any/libassimp.so"
+ln -sf "$(ls /usr/lib/*/libassimp.so.5 | head -n 1)" "${packages%/}/dotnet-mgcb/3.8.3/tools/net8.0/any/libassimp.so"
