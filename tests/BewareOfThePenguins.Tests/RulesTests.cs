@@ -89,7 +89,7 @@ namespace Beware_of_the_Penguins
                 Assert.Equal(3, moved.Z, 3);
 
                 particles.UpdateParticleEffect(new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(0.5)));
-                Assert.Equal(0, live.Count);
+                Assert.Empty(live);
             });
         }
 
