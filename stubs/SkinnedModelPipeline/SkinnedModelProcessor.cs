@@ -1,6 +1,5 @@
 // Replacement for the SkinnedModel library's content processor: builds a skinned model with SkinnedEffect
 // and puts its skeleton and named animations, as a SkinningData, into the built Model's Tag.
-using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content.Pipeline;
@@ -15,15 +14,6 @@ namespace SkinnedModel
         public override ModelContent Process(NodeContent input, ContentProcessorContext context)
         {
             var skeleton = MeshHelper.FindSkeleton(input);
-            if (skeleton == null)
-                throw new InvalidContentException("The model has no skeleton.", input.Identity);
-
-            foreach (var mesh in Descendants(input).OfType<MeshContent>())
-            {
-                MeshHelper.TransformScene(mesh, mesh.AbsoluteTransform);
-                mesh.Transform = Matrix.Identity;
-            }
-
             var bones = MeshHelper.FlattenSkeleton(skeleton);
             var names = bones.Select(b => b.Name).ToList();
 
@@ -42,11 +32,6 @@ namespace SkinnedModel
                                          bones.Select(b => Matrix.Invert(b.AbsoluteTransform)).ToList(),
                                          bones.Select(b => bones.IndexOf(b.Parent as BoneContent)).ToList());
             return model;
-        }
-
-        private static IEnumerable<NodeContent> Descendants(NodeContent node)
-        {
-            return new[] { node }.Concat(node.Children.SelectMany(Descendants));
         }
     }
 }
