@@ -20,6 +20,18 @@ namespace ParticleEngine
             public TimeSpan Age;
         }
 
+        private static readonly short[] QuadCorners = { 0, 1, 2, 2, 1, 3 };
+
+        private readonly ParticleSettings _settings = new ParticleSettings();
+        private readonly List<Particle> _particles = new List<Particle>();
+        private readonly Random _random = new Random();
+
+        private BasicEffect _effect;
+        private Matrix _view = Matrix.Identity;
+        private Matrix _projection = Matrix.Identity;
+
+        protected abstract void InitializeSettings(ParticleSettings settings);
+
         private Vector3 GetPosition(Particle particle)
         {
             var age = (float)particle.Age.TotalSeconds;
@@ -27,22 +39,15 @@ namespace ParticleEngine
             return particle.Position + particle.Velocity * distance + _settings.Gravity * age * age / 2f;
         }
 
-        private readonly ParticleSettings _settings = new ParticleSettings();
-        private readonly List<Particle> _particles = new List<Particle>();
-        private readonly Random _random = new Random();
-
-        private Texture2D _texture;
-        private BasicEffect _effect;
-        private Matrix _view = Matrix.Identity;
-        private Matrix _projection = Matrix.Identity;
-
-        protected abstract void InitializeSettings(ParticleSettings settings);
+        private float Between(float min, float max)
+        {
+            return MathHelper.Lerp(min, max, (float)_random.NextDouble());
+        }
 
         public void LoadParticleEffect(GraphicsDevice graphicsDevice, ContentManager content)
         {
             InitializeSettings(_settings);
-            _texture = content.Load<Texture2D>(_settings.TextureName);
-            _effect = new BasicEffect(graphicsDevice) { TextureEnabled = true, VertexColorEnabled = true, Texture = _texture };
+            _effect = new BasicEffect(graphicsDevice) { TextureEnabled = true, VertexColorEnabled = true, Texture = content.Load<Texture2D>(_settings.TextureName) };
         }
 
         public void SetCamera(Matrix view, Matrix projection)
@@ -56,19 +61,19 @@ namespace ParticleEngine
             if (_particles.Count >= _settings.MaxParticles)
                 return;
 
-            var horizontal = MathHelper.Lerp(_settings.MinHorizontalVelocity, _settings.MaxHorizontalVelocity, (float)_random.NextDouble());
+            var horizontal = Between(_settings.MinHorizontalVelocity, _settings.MaxHorizontalVelocity);
             var angle = _random.NextDouble() * MathHelper.TwoPi;
             velocity.X += horizontal * (float)Math.Cos(angle);
             velocity.Z += horizontal * (float)Math.Sin(angle);
-            velocity.Y += MathHelper.Lerp(_settings.MinVerticalVelocity, _settings.MaxVerticalVelocity, (float)_random.NextDouble());
+            velocity.Y += Between(_settings.MinVerticalVelocity, _settings.MaxVerticalVelocity);
 
             _particles.Add(new Particle
             {
                 Position = position,
                 Velocity = velocity,
-                RotateSpeed = MathHelper.Lerp(_settings.MinRotateSpeed, _settings.MaxRotateSpeed, (float)_random.NextDouble()),
-                StartSize = MathHelper.Lerp(_settings.MinStartSize, _settings.MaxStartSize, (float)_random.NextDouble()),
-                EndSize = MathHelper.Lerp(_settings.MinEndSize, _settings.MaxEndSize, (float)_random.NextDouble())
+                RotateSpeed = Between(_settings.MinRotateSpeed, _settings.MaxRotateSpeed),
+                StartSize = Between(_settings.MinStartSize, _settings.MaxStartSize),
+                EndSize = Between(_settings.MinEndSize, _settings.MaxEndSize)
             });
         }
 
@@ -102,9 +107,8 @@ namespace ParticleEngine
                 vertices[i * 4 + 2] = new VertexPositionColorTexture(position + right - up, color, new Vector2(1, 1));
                 vertices[i * 4 + 3] = new VertexPositionColorTexture(position + right + up, color, new Vector2(1, 0));
 
-                var index = 0;
-                foreach (var corner in new[] { 0, 1, 2, 2, 1, 3 })
-                    indexes[i * 6 + index++] = (short)(i * 4 + corner);
+                for (var corner = 0; corner < 6; corner++)
+                    indexes[i * 6 + corner] = (short)(i * 4 + QuadCorners[corner]);
             }
 
             graphicsDevice.BlendState = BlendState.NonPremultiplied;

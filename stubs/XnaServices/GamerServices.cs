@@ -49,16 +49,17 @@ namespace Microsoft.Xna.Framework.GamerServices
             while (_completed.TryDequeue(out var result))
             {
                 result.Callback?.Invoke(result);
-                result.Visible = false;
+                if (result.Visible)
+                    Interlocked.Decrement(ref Guide.Shown);
             }
         }
     }
 
     internal class GuideAsyncResult : IAsyncResult
     {
-        public AsyncCallback Callback;
+        public readonly AsyncCallback Callback;
+        public readonly bool Visible;
         public object Result;
-        public bool Visible;
 
         public GuideAsyncResult(AsyncCallback callback, object state, bool visible = false)
         {
@@ -75,30 +76,16 @@ namespace Microsoft.Xna.Framework.GamerServices
 
     public static class Guide
     {
-        private static readonly List<GuideAsyncResult> _shown = new List<GuideAsyncResult>();
+        internal static int Shown;
 
         public static bool IsTrialMode { get; private set; } = true;
 
-        public static bool IsVisible
-        {
-            get
-            {
-                lock (_shown)
-                {
-                    _shown.RemoveAll(r => !r.Visible);
-                    return _shown.Count > 0;
-                }
-            }
-        }
+        public static bool IsVisible => Shown > 0;
 
         private static GuideAsyncResult Show(AsyncCallback callback, object state)
         {
-            var result = new GuideAsyncResult(callback, state, true);
-            lock (_shown)
-            {
-                _shown.Add(result);
-            }
-            return result;
+            Interlocked.Increment(ref Shown);
+            return new GuideAsyncResult(callback, state, true);
         }
 
         public static void ShowSignIn(int paneCount, bool onlineOnly)
