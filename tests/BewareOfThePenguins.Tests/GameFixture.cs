@@ -83,7 +83,7 @@ namespace Beware_of_the_Penguins
         public static T Get<T>(object owner, string name)
         {
             var member = Member(owner, name);
-            return (T)((member as FieldInfo)?.GetValue(owner) ?? ((PropertyInfo)member).GetValue(owner));
+            return (T)(member is FieldInfo field ? field.GetValue(owner) : ((PropertyInfo)member).GetValue(owner));
         }
 
         public static void Set(object owner, string name, object value)
