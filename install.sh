@@ -7,7 +7,7 @@ sudo=$([ "$(id -u)" = 0 ] || echo sudo)
 $sudo apt-get update -qq
 $sudo env DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends \
     libsdl2-2.0-0 libopenal-dev libfreeimage-dev libfreetype-dev fontconfig fonts-dejavu-core \
-    libassimp5 ffmpeg xvfb xauth
+    libassimp5 ffmpeg xvfb xauth xdotool x11-apps imagemagick
 
 # The content builder runs mgcb-ffmpeg and mgcb-ffprobe to import sounds.
 $sudo ln -sf /usr/bin/ffmpeg /usr/local/bin/mgcb-ffmpeg
