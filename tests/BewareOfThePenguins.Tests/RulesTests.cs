@@ -94,7 +94,7 @@ namespace Beware_of_the_Penguins
         }
 
         [Fact]
-        public void Height_maps_hold_the_island_above_the_sea_and_the_sea_reaches_beyond_it()
+        public void Height_maps_hold_the_island_above_the_sea_the_sea_reaches_beyond_it_and_a_fractional_scale_reads_to_the_far_edge()
         {
             _game.Do(() =>
             {
@@ -112,6 +112,18 @@ namespace Beware_of_the_Penguins
                 Assert.False(island.IsOnHeightmap(offIsland));
                 Assert.True(island.GetHeight(offIsland) < sea.GetHeight(offIsland));
             });
+
+            var slope = new HeightMapInfo(new Single[,] { { 0, 0, 0 }, { 1, 1, 1 }, { 2, 2, 2 } }, 1.5f);
+            Assert.Equal(2.9f / 1.5f, slope.GetHeight(new Vector3(1.4f, 0, 1.4f)), 3);
+        }
+
+        [Fact]
+        public void Collision_with_several_bounding_spheres_keeps_a_hit_on_an_earlier_sphere()
+        {
+            var target = new ModelObject();
+            target.AddBoundingSphere(1);
+            target.AddBoundingSphere(1, 10);
+            Assert.True(target.CheckCollision(new ModelObject()));
         }
     }
 }

@@ -45,7 +45,7 @@ namespace Beware_of_the_Penguins
 			var left = new Vector3( _heightmapPosition.X - r, 0, _random.Next( (int)_heightmapPosition.Z - r2, (int)Depth + r2 ) );
 			var right = new Vector3( Width + r, 0, _random.Next( (int)_heightmapPosition.Z - r2, (int)Depth + r2 ) );
 			var front = new Vector3( _random.Next( (int)_heightmapPosition.X - r2, (int)Width + r2 ), 0, Depth + r );
-			var back = new Vector3( _random.Next( (int)_heightmapPosition.X - r2, (int)Width + r2 ), 0, _heightmapPosition.X - r );
+			var back = new Vector3( _random.Next( (int)_heightmapPosition.X - r2, (int)Width + r2 ), 0, _heightmapPosition.Z - r );
 
 			var i = _random.Next( 1, 100 ) % 4;
 
@@ -60,7 +60,7 @@ namespace Beware_of_the_Penguins
 		}
 		public Vector3 GetRamdomPositionOnMap()
 		{
-			return new Vector3( (float)_random.Next( (int)_heightmapPosition.X, (int)_heightmapPosition.X + (int)Width ), 0, _random.Next( (int)_heightmapPosition.Z, (int)_heightmapPosition.Z + (int)Width ) );
+			return new Vector3( (float)_random.Next( (int)_heightmapPosition.X, (int)_heightmapPosition.X + (int)Width ), 0, _random.Next( (int)_heightmapPosition.Z, (int)_heightmapPosition.Z + (int)Depth ) );
 		}
 
 		public float GetHeight( Vector3 position )
@@ -69,8 +69,8 @@ namespace Beware_of_the_Penguins
 			{
 				var localPos = position - _heightmapPosition;
 
-				var xCoordinate = (int)localPos.X / (int)Scale;
-				var yCoordinate = (int)localPos.Z / (int)Scale;
+				var xCoordinate = (int)( localPos.X / Scale );
+				var yCoordinate = (int)( localPos.Z / Scale );
 
 				var xDecimal = ( localPos.X % Scale ) / Scale;
 				var yDecimal = ( localPos.Z % Scale ) / Scale;

@@ -153,7 +153,7 @@ namespace Beware_of_the_Penguins
 		{
 			try
 			{
-				_storageDevice = StorageDevice.EndShowSelector( _asyncResult );
+				_storageDevice = StorageDevice.EndShowSelector( ar );
 
 				if ( _storageDevice == null )
 				{
@@ -174,7 +174,7 @@ namespace Beware_of_the_Penguins
 		{
 			try
 			{
-				_storageContainer = _storageDevice.EndOpenContainer( _asyncResult );
+				_storageContainer = _storageDevice.EndOpenContainer( ar );
 				ContainerStatus = StorageActionStatus.Complete;
 			}
 			catch ( Exception )

@@ -144,6 +144,8 @@ namespace Beware_of_the_Penguins
                     var minDist = Radius + t.Radius;
 
                     b = dist < minDist;
+                    if (b)
+                        break;
                 }
 			}
 			else
