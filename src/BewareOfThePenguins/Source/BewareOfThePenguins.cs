@@ -801,16 +801,28 @@ namespace Beware_of_the_Penguins
             _waterStepRight = Content.Load<SoundEffect>(@"Audio\WaterStepRight");
 
             _waterbubbles = Content.Load<SoundEffect>(@"Audio\WaterBubbles");
+            if (_waterBubblesInstance != null)
+            {
+                _waterBubblesInstance.Dispose();
+            }
             _waterBubblesInstance = _waterbubbles.CreateInstance();
 
             SoundEffect.DistanceScale = 20;
             SoundEffect.DopplerScale = .1f;
 
             _backgroundMusic = Content.Load<SoundEffect>(@"Audio\backgroundMusic");
+            if (_backgroundMusicInstance != null)
+            {
+                _backgroundMusicInstance.Dispose();
+            }
             _backgroundMusicInstance = _backgroundMusic.CreateInstance();
             _backgroundMusicInstance.IsLooped = true;
 
             _backgroundWind = Content.Load<SoundEffect>(@"Audio\Wind");
+            if (_backgroundWindInstance != null)
+            {
+                _backgroundWindInstance.Dispose();
+            }
             _backgroundWindInstance = _backgroundWind.CreateInstance();
             _backgroundWindInstance.IsLooped = true;
 
@@ -1477,7 +1489,7 @@ namespace Beware_of_the_Penguins
 
         protected void UpdateModelObjects(GameTime gameTime)
         {
-            _penguinSet = _penguinSet > _penguinCount ? PenguinSetCount : _penguinSet + PenguinSetCount;
+            _penguinSet = _penguinSet >= _penguinCount ? PenguinSetCount : _penguinSet + PenguinSetCount;
             //Update player
             _player.UpdateJump(gameTime, 1500);
             _player.ApplyGravity(gameTime, _isLandHeightMapInfo);
@@ -1492,9 +1504,7 @@ namespace Beware_of_the_Penguins
                 _healthDrops[_healthDropIndex].Position = _healthDrops[_healthDropIndex].StartingPosition;
                 _healthDrops[_healthDropIndex].Active = true;
 
-                var soundEffectInstance = _playerHit.CreateInstance();
-                soundEffectInstance.Volume = (_muteSound == 0 ? 1f : 0);
-                soundEffectInstance.Play();
+                _playerHit.Play(_muteSound == 0 ? 1f : 0, 0, 0);
             }
 
             for (Int32 i = 0; i < IglooCount; i++)
@@ -1521,7 +1531,7 @@ namespace Beware_of_the_Penguins
             var randomPenguinSound = _random.Next(0, 1000);
             if (randomPenguinSound == 0)
             {
-                var penguinSoundIndex = _random.Next(0, _penguinSounds.Count - 1);
+                var penguinSoundIndex = _random.Next(0, _penguinSounds.Count);
                 var penguinIndex = _random.Next(0, _penguinCount);
 
                 _audio3DList.Add(new Audio3DObject(_penguinSounds[penguinSoundIndex],
@@ -1581,9 +1591,7 @@ namespace Beware_of_the_Penguins
                             _healthDrops[_healthDropIndex].Position = _healthDrops[_healthDropIndex].StartingPosition;
                             _healthDrops[_healthDropIndex].Active = true;
 
-                            var soundEffectInstance = _playerHit.CreateInstance();
-                            soundEffectInstance.Volume = (_muteSound == 0 ? 1f : 0);
-                            soundEffectInstance.Play();
+                            _playerHit.Play(_muteSound == 0 ? 1f : 0, 0, 0);
                         }
                     }
 
@@ -1623,7 +1631,7 @@ namespace Beware_of_the_Penguins
                 }
             }
 
-            for (Int32 i = 0; i < _drawQuads.Count; i++)
+            for (Int32 i = _drawQuads.Count - 1; i >= 0; i--)
             {
                 var quad = _drawQuads[i];
 
@@ -1860,7 +1868,7 @@ namespace Beware_of_the_Penguins
                         _backgroundWindInstance.Volume = (_muteSound == 0 ? .1f : 0);
                     }
 
-                    for (var i = 0; i < _audio3DList.Count; i++)
+                    for (var i = _audio3DList.Count - 1; i >= 0; i--)
                     {
                         var audio3DObject = _audio3DList[i];
                         if (audio3DObject.AudioInstance == null)
@@ -1880,18 +1888,15 @@ namespace Beware_of_the_Penguins
                     {
                         if (_isInWater)
                         {
-                            _nextStep = _nextStep == _stepLeft ? _waterStepRight : _waterStepLeft;
+                            _nextStep = _nextStep == _waterStepLeft ? _waterStepRight : _waterStepLeft;
                         }
                         else
                         {
                             _nextStep = _nextStep == _stepLeft ? _stepRight : _stepLeft;
                         }
-                        var soundEffectInstance = _nextStep.CreateInstance();
-
                         _stepTimer = _nextStep.Duration;
 
-                        soundEffectInstance.Volume = _muteSound == 0 ? 1f : 0;
-                        soundEffectInstance.Play();
+                        _nextStep.Play(_muteSound == 0 ? 1f : 0, 0, 0);
                         _stepCounter = 0;
                     }
                     #endregion
@@ -1903,9 +1908,7 @@ namespace Beware_of_the_Penguins
                     _playLevelUpSound = false;
                     if (_levelUp != null)
                     {
-                        var soundInstance = _levelUp.CreateInstance();
-                        soundInstance.Volume = _muteSound == 0 ? 1f : 0;
-                        soundInstance.Play();
+                        _levelUp.Play(_muteSound == 0 ? 1f : 0, 0, 0);
                     }
                 }
                 #endregion
@@ -2695,11 +2698,9 @@ namespace Beware_of_the_Penguins
                     dart.Forward = gunWorld.Forward;
                     dart.Up = gunWorld.Up;
                     dart.Velocity = Vector3.Zero;
-                    dart.ObjectTimer += new TimeSpan(0, 0, 0, 1);
+                    dart.ObjectTimer = new TimeSpan(0, 0, 0, 1);
 
-                    var soundInstance = _gunShot.CreateInstance();
-                    soundInstance.Volume = _muteSound == 0 ? 1f : 0;
-                    soundInstance.Play();
+                    _gunShot.Play(_muteSound == 0 ? 1f : 0, 0, 0);
 
                     _smoke.AddParticle(dart.Translation, _player.Velocity); 
                     _smoke.AddParticle(dart.Translation, _player.Velocity); 
@@ -2729,7 +2730,7 @@ namespace Beware_of_the_Penguins
                 _gameState = GameStates.Paused;
                 _backgroundMusicInstance.Pause();
                 
-                if (_waterBubblesInstance != null && _waterBubblesInstance.State != SoundState.Playing)
+                if (_waterBubblesInstance != null && _waterBubblesInstance.State == SoundState.Playing)
                 {
                     _waterBubblesInstance.Stop();
                 }
