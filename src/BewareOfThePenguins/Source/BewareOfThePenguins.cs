@@ -932,7 +932,7 @@ namespace Beware_of_the_Penguins
             }
 
             _darts = new List<ModelObject>();
-            for (Int32 i = 0; i < 20; i++)
+            for (Int32 i = 0; i < DartCount; i++)
             {
                 var dart = new ModelObject
                                {
@@ -970,7 +970,7 @@ namespace Beware_of_the_Penguins
             }
 
             _plusOneQuads = new List<QuadObject>();
-            for (Int32 i = 0; i <= 20; i++)
+            for (Int32 i = 0; i <= PlusOneCount; i++)
             {
                 var quad = new QuadObject(GraphicsDevice)
                                {
@@ -994,7 +994,7 @@ namespace Beware_of_the_Penguins
                 var penguin = new ModelObject();
                 penguin.World = Matrix.Identity;
                 penguin.Radius = 3.5f;
-                penguin.SpawnPosition = _isLandHeightMapInfo.GetRamdomPositionOffMap(_random.Next(100, 500));
+                penguin.SpawnPosition = _isLandHeightMapInfo.GetRamdomPositionOffMap(_random.Next(PenguinSpawnRangeMin, PenguinSpawnRangeMax));
                 penguin.Translation = penguin.SpawnPosition;
                 if (i < _startingPenguinCount)
                 {
@@ -1619,7 +1619,7 @@ namespace Beware_of_the_Penguins
 
         private void UpdateQuads(GameTime gameTime)
         {
-            for (Int32 i = 0; i < 20; i++)
+            for (Int32 i = 0; i < PlusOneCount; i++)
             {
                 var plusOneQuad = _plusOneQuads[i];
 
@@ -1657,7 +1657,7 @@ namespace Beware_of_the_Penguins
 
         private void UpdateDarts(GameTime gameTime)
         {
-            for (Int32 i = 0; i < 20; i++)
+            for (Int32 i = 0; i < DartCount; i++)
             {
                 var dart = _darts[i];
 
@@ -1687,7 +1687,7 @@ namespace Beware_of_the_Penguins
                         _playerScore.Kills ++;
                         _playerScore.LastKillTime = _gameTimer;
 
-                        _plusOneIndex = _plusOneIndex >= 20 ? 0 : _plusOneIndex;
+                        _plusOneIndex = _plusOneIndex >= PlusOneCount ? 0 : _plusOneIndex;
                         var plusOneQuad = _plusOneQuads[_plusOneIndex];
                         _plusOneIndex++;
                         plusOneQuad.Active = true;
@@ -1990,13 +1990,13 @@ namespace Beware_of_the_Penguins
 
                     _spriteBatch.DrawString(_convection24, name, position, color);
 
-                    position.X += 275;
+                    position.X += HighScoresNameWidth;
                     _spriteBatch.DrawString(_convection24, _killsString, position, color);
 
-                    position.X += 75;
+                    position.X += HighScoresKillsWidth;
                     _spriteBatch.DrawString(_convection24, _levelString, position, color);
 
-                    position.X += 75;
+                    position.X += HighScoresLevelWidth;
                     _spriteBatch.DrawString(_convection24, _timeString, position, color);
 
                     position.X = originalX;
@@ -2686,7 +2686,7 @@ namespace Beware_of_the_Penguins
 
                 if (ValidateInput(Buttons.RightTrigger, false, controllingPlayer))
                 {
-                    _dartIndex = _dartIndex >= 20 ? 0 : _dartIndex;
+                    _dartIndex = _dartIndex >= DartCount ? 0 : _dartIndex;
                     var dart = _darts[_dartIndex];
                     _dartIndex++;
 
