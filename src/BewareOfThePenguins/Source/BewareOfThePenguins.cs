@@ -495,7 +495,7 @@ namespace Beware_of_the_Penguins
             _displayedDifficulty = 3;
             _difficultyString = "Normal";
 
-            _startingPenguinCount = PenguinSetCount;
+            _startingPenguinCount = 50;
             _penguinCount = 200;
             _penguinStartDistanceMax = 400;
             _penguinStartDistanceMin = 225;
@@ -2461,25 +2461,25 @@ namespace Beware_of_the_Penguins
             switch (_difficulty)
             {
                 case 0:
-                    _startingPenguinCount = IglooCount;
-                    _penguinCount = PenguinSetCount;
+                    _startingPenguinCount = 10;
+                    _penguinCount = 50;
                     _penguinStartDistanceMax = 600;
                     _penguinStartDistanceMin = 225;
                     break;
                 case 1:
                     _startingPenguinCount = 30;
-                    _penguinCount = PenguinSpawnRangeMin;
-                    _penguinStartDistanceMax = PenguinSpawnRangeMax;
+                    _penguinCount = 100;
+                    _penguinStartDistanceMax = 500;
                     _penguinStartDistanceMin = 325;
                     break;
                 case 2:
                     _startingPenguinCount = 40;
                     _penguinCount = 150;
-                    _penguinStartDistanceMax = PenguinSpawnRangeMax;
+                    _penguinStartDistanceMax = 500;
                     _penguinStartDistanceMin = 325;
                     break;
                 case 3:
-                    _startingPenguinCount = PenguinSetCount;
+                    _startingPenguinCount = 50;
                     _penguinCount = 200;
                     _penguinStartDistanceMax = 400;
                     _penguinStartDistanceMin = 225;
