@@ -321,7 +321,7 @@ namespace Beware_of_the_Penguins
 
         private Vector2 _creditsTopPosition;
 
-        private Vector2 _dificultyPosition;
+        private Vector2 _difficultyPosition;
 
         private Vector2 _checkMuteMusicPosition;
 
@@ -329,7 +329,7 @@ namespace Beware_of_the_Penguins
 
         private Vector2 _checkInvertYPosition;
 
-        private Vector2 _dificultyHighScorePosition;
+        private Vector2 _difficultyHighScorePosition;
 
         #endregion
 
@@ -425,7 +425,7 @@ namespace Beware_of_the_Penguins
 
         #region Counters & Scalars
 
-        private Single _currentRunMultiplyer;
+        private Single _currentRunMultiplier;
 
         private Single _fennerenLogoScale;
 
@@ -631,8 +631,8 @@ namespace Beware_of_the_Penguins
             _checkMuteMusicPosition = new Vector2(340, 370);
             _checkMuteSoundsPosition = new Vector2(340, 425);
             _checkInvertYPosition = new Vector2(340, 475);
-            _dificultyPosition = new Vector2(520, 530);
-            _dificultyHighScorePosition = new Vector2(148, 280);
+            _difficultyPosition = new Vector2(520, 530);
+            _difficultyHighScorePosition = new Vector2(148, 280);
 
             #endregion
 
@@ -705,7 +705,7 @@ namespace Beware_of_the_Penguins
             _playerScore.Reset();
             _playerScore.Dificulty = _difficulty;
             _displayedDifficulty = _difficulty;
-            UpdateDificultyString();
+            UpdateDifficultyString();
             _currentScoreSkip = 0;
 
             _gameTimer = TimeSpan.Zero;
@@ -878,7 +878,7 @@ namespace Beware_of_the_Penguins
             _playerGun = new ModelObject();
 
             _player.WalkForce = 20;
-            _player.RunMultiplyer = 1.75f;
+            _player.RunMultiplier = 1.75f;
             _player.StrafeForce = 30;
             _player.LookForce = 0.01f;
             _player.RotationForce = 2.5f;
@@ -938,7 +938,7 @@ namespace Beware_of_the_Penguins
                                {
                                    Radius = 0.1f,
                                    Mass = 1,
-                                   RunMultiplyer = 1,
+                                   RunMultiplier = 1,
                                    WalkForce = 800,
                                    Active = false
                                };
@@ -994,7 +994,7 @@ namespace Beware_of_the_Penguins
                 var penguin = new ModelObject();
                 penguin.World = Matrix.Identity;
                 penguin.Radius = 3.5f;
-                penguin.SpawnPosition = _isLandHeightMapInfo.GetRamdomPositionOffMap(_random.Next(PenguinSpawnRangeMin, PenguinSpawnRangeMax));
+                penguin.SpawnPosition = _isLandHeightMapInfo.GetRandomPositionOffMap(_random.Next(PenguinSpawnRangeMin, PenguinSpawnRangeMax));
                 penguin.Translation = penguin.SpawnPosition;
                 if (i < _startingPenguinCount)
                 {
@@ -1007,7 +1007,7 @@ namespace Beware_of_the_Penguins
                 }
                 penguin.Active = true;
                 penguin.WalkForce = _random.Next(9, 11);
-                penguin.RunMultiplyer = 1;
+                penguin.RunMultiplier = 1;
                 penguin.Health = 1f;
                 penguin.AnimationPlayer = new AnimationPlayer(penguinSkinningData);
                 penguin.AnimationPlayer.StartClip(_clipPenguinWalk);
@@ -1166,7 +1166,7 @@ namespace Beware_of_the_Penguins
                     break;
 
                 case GameStates.Purchase:
-                    UpdatePuschase(gameTime);
+                    UpdatePurchase(gameTime);
                     break;
 
                 case GameStates.Exit:
@@ -1206,7 +1206,7 @@ namespace Beware_of_the_Penguins
                     break;
 
                 case GameStates.Help:
-                    DarwHelp(gameTime);
+                    DrawHelp(gameTime);
                     break;
 
                 case GameStates.HighScores:
@@ -1222,7 +1222,7 @@ namespace Beware_of_the_Penguins
                     break;
 
                 case GameStates.Purchase:
-                    DarwPuschase(gameTime);
+                    DrawPurchase(gameTime);
                     break;
 
                 case GameStates.Splash:
@@ -1341,7 +1341,7 @@ namespace Beware_of_the_Penguins
             HandleInputOptions(gameTime);
         }
 
-        private void UpdatePuschase(GameTime gameTime)
+        private void UpdatePurchase(GameTime gameTime)
         {
             if (_showMarket)
             {
@@ -1408,7 +1408,7 @@ namespace Beware_of_the_Penguins
                     _backgroundMusicInstance.Play();
                 }
 
-                HandelLoadingInput(gameTime);
+                HandleLoadingInput(gameTime);
             }
         }
 
@@ -1431,7 +1431,7 @@ namespace Beware_of_the_Penguins
                 _fennerenLogoPosition.X += 8 * elapsedTime;
                 _fennerenLogoPosition.Y += 5 * elapsedTime;
 
-                HandeSplashInput(gameTime);
+                HandleSplashInput(gameTime);
 
                 _gameTimer -= gameTime.ElapsedGameTime;
                 if (_gameTimer <= TimeSpan.Zero)
@@ -1510,7 +1510,7 @@ namespace Beware_of_the_Penguins
             for (Int32 i = 0; i < IglooCount; i++)
             {
                 var igloo = _igloos[i];
-                _player.SlidingCollisionWithBouningObject(igloo.Boundingobjects, false);
+                _player.SlidingCollisionWithBoundingObject(igloo.Boundingobjects, false);
             }
 
             _player.UpdatePositionAndRotation(gameTime);
@@ -1561,11 +1561,11 @@ namespace Beware_of_the_Penguins
                     }
                     else
                     {
-                        modelObject.RunMultiplyer = _playerScore.Level <= 1 ? 1 : Math.Min(1 + (_playerScore.Level * .25f), 10) ;
+                        modelObject.RunMultiplier = _playerScore.Level <= 1 ? 1 : Math.Min(1 + (_playerScore.Level * .25f), 10) ;
                         modelObject.Forward = _player.Translation - modelObject.Translation;
                         modelObject.Forward.Y = 0;
                         modelObject.Up = Vector3.Up;
-                        modelObject.ThrustAmount.Z += (modelObject.WalkForce * modelObject.RunMultiplyer * 1);
+                        modelObject.ThrustAmount.Z += (modelObject.WalkForce * modelObject.RunMultiplier * 1);
 
                     }
                     
@@ -1581,7 +1581,7 @@ namespace Beware_of_the_Penguins
 
                         foreach (var igloo in _igloos)
                         {
-                            modelObject.SlidingCollisionWithBouningObject(igloo.Boundingobjects, false);
+                            modelObject.SlidingCollisionWithBoundingObject(igloo.Boundingobjects, false);
                         }
 
                         if (modelObject.SlidingCollision(_player, false) && modelObject.AnimationPlayer.CurrentClip == _clipPenguinWalk && _player.HitObject(0.03f, 1000, gameTime))
@@ -1675,7 +1675,7 @@ namespace Beware_of_the_Penguins
                         continue;
                     }
 
-                    if (_igloos.Any(dart.CheckCollisionWithBouningObject))
+                    if (_igloos.Any(dart.CheckCollisionWithBoundingObject))
                     {
                         dart.Active = false;
                         continue;
@@ -1714,7 +1714,7 @@ namespace Beware_of_the_Penguins
 
                     if (dart.Active)
                     {
-                        dart.ThrustAmount.Z += dart.WalkForce * dart.RunMultiplyer + _player.WalkForce * _player.RunMultiplyer;
+                        dart.ThrustAmount.Z += dart.WalkForce * dart.RunMultiplier + _player.WalkForce * _player.RunMultiplier;
                         dart.RotationAmount.X += -0.25f;
                         dart.ObjectTimer -= gameTime.ElapsedGameTime;
 
@@ -1755,7 +1755,7 @@ namespace Beware_of_the_Penguins
             _staminaTimer -= gameTime.ElapsedGameTime;
             if (_isRunning)
             {
-                _player.Stamina -= .01f * _currentRunMultiplyer * elapsedTime;
+                _player.Stamina -= .01f * _currentRunMultiplier * elapsedTime;
 
                 if (_staminaTimer <= TimeSpan.Zero && _player.Stamina < 0.1f)
                 {
@@ -1810,7 +1810,7 @@ namespace Beware_of_the_Penguins
             }
         }
 
-        private void UpdateDificultyString()
+        private void UpdateDifficultyString()
         {
             switch (_displayedDifficulty)
             {
@@ -1930,7 +1930,7 @@ namespace Beware_of_the_Penguins
             _spriteBatch.End();
         }
 
-        private void DarwHelp(GameTime gameTime)
+        private void DrawHelp(GameTime gameTime)
         {
             _spriteBatch.Begin();
 
@@ -1945,7 +1945,7 @@ namespace Beware_of_the_Penguins
 
             _spriteBatch.Draw(_highScoresTexture, Vector2.Zero, Color.White);
 
-            _spriteBatch.DrawString(_convection32, _difficultyString, _dificultyHighScorePosition, Color.Black);
+            _spriteBatch.DrawString(_convection32, _difficultyString, _difficultyHighScorePosition, Color.Black);
 
             if (_highScores.Count > 0)
             {
@@ -2044,12 +2044,12 @@ namespace Beware_of_the_Penguins
                 _spriteBatch.Draw(_checkTexture, _checkInvertYPosition, Color.White);
             }
 
-            _spriteBatch.DrawString(_convection32, _difficultyString, _dificultyPosition, Color.Black);
+            _spriteBatch.DrawString(_convection32, _difficultyString, _difficultyPosition, Color.Black);
 
             _spriteBatch.End();
         }
 
-        private void DarwPuschase(GameTime gameTime)
+        private void DrawPurchase(GameTime gameTime)
         {
             _spriteBatch.Begin();
 
@@ -2148,7 +2148,7 @@ namespace Beware_of_the_Penguins
 
             #region Draw Player Gun
 
-            DrawModel(gameTime, _playerGun.World, _handGunModel, _camera.View, _camera.Projection, cullMode: RasterizerState.CullCounterClockwise, embededTexture: true);
+            DrawModel(gameTime, _playerGun.World, _handGunModel, _camera.View, _camera.Projection, cullMode: RasterizerState.CullCounterClockwise, embeddedTexture: true);
 
             #endregion
 
@@ -2156,7 +2156,7 @@ namespace Beware_of_the_Penguins
 
             foreach (var dart in _darts.Where(d => d.Active))
             {
-                DrawModel(gameTime, dart.World, _dartModel, _camera.View, _camera.Projection, fogEnd: _fogEnd, fogColor: _fogColor, cullMode: RasterizerState.CullCounterClockwise, embededTexture: true);
+                DrawModel(gameTime, dart.World, _dartModel, _camera.View, _camera.Projection, fogEnd: _fogEnd, fogColor: _fogColor, cullMode: RasterizerState.CullCounterClockwise, embeddedTexture: true);
             }
 
             #endregion
@@ -2307,7 +2307,7 @@ namespace Beware_of_the_Penguins
 
         //No skin
         private void DrawModel(GameTime gameTime, Matrix world, Model model, Matrix view, Matrix projection, Single alpha = 1, Boolean fogEnabled = true,
-                               Single fogStart = 1, Single fogEnd = 500, Color? fogColor = null, RasterizerState cullMode = null, Boolean embededTexture = false, Color? tint = null)
+                               Single fogStart = 1, Single fogEnd = 500, Color? fogColor = null, RasterizerState cullMode = null, Boolean embeddedTexture = false, Color? tint = null)
         {
             GraphicsDevice.BlendState = BlendState.AlphaBlend;
             GraphicsDevice.DepthStencilState = DepthStencilState.Default;
@@ -2326,7 +2326,7 @@ namespace Beware_of_the_Penguins
                     effect.Projection = projection;
                     effect.World = world;
 
-                    if (!embededTexture)
+                    if (!embeddedTexture)
                     {
                         effect.TextureEnabled = true;
                         effect.DiffuseColor = color.ToVector3();
@@ -2446,7 +2446,7 @@ namespace Beware_of_the_Penguins
                         break;
                     case "setdifficulty":
                         SetDifficulty();
-                        UpdateDificultyString();
+                        UpdateDifficultyString();
                         break;
                 }
             }
@@ -2538,7 +2538,7 @@ namespace Beware_of_the_Penguins
             {
                 _displayedDifficulty++;
                 _displayedDifficulty = _displayedDifficulty <= 4 ? _displayedDifficulty : 0;
-                UpdateDificultyString();
+                UpdateDifficultyString();
             }
 
             if (_highScores != null && _highScores.Count > MaxDisplayScores)
@@ -2614,7 +2614,7 @@ namespace Beware_of_the_Penguins
             }
         }
 
-        private void HandelLoadingInput(GameTime gameTime)
+        private void HandleLoadingInput(GameTime gameTime)
         {
             if (ValidateInput(Buttons.A))
             {
@@ -2622,7 +2622,7 @@ namespace Beware_of_the_Penguins
             }
         }
 
-        private void HandeSplashInput(GameTime gameTime)
+        private void HandleSplashInput(GameTime gameTime)
         {
             if (ValidateInput(Buttons.A))
             {
@@ -2634,7 +2634,7 @@ namespace Beware_of_the_Penguins
         {
             var controllingPlayer = ((PlayerIndex)_playerIndex);
             var walk = _player.WalkForce;
-            _currentRunMultiplyer = 1f;
+            _currentRunMultiplier = 1f;
 
             #region Run/Walk
 
@@ -2644,9 +2644,9 @@ namespace Beware_of_the_Penguins
 
                 if (!_isInWater && ValidateInput(Buttons.LeftTrigger, true, controllingPlayer) && _player.Stamina > .01f)
                 {
-                    _currentRunMultiplyer = _currentGamePadStates[_playerIndex].Triggers.Left * _player.RunMultiplyer + 1f;
+                    _currentRunMultiplier = _currentGamePadStates[_playerIndex].Triggers.Left * _player.RunMultiplier + 1f;
                 }
-                walk *= _currentRunMultiplyer;
+                walk *= _currentRunMultiplier;
                 _player.ThrustAmount.Z += -walk;
                 _stepCounter += Math.Abs(_player.ThrustAmount.Z) * (Single)gameTime.ElapsedGameTime.TotalSeconds;
             }

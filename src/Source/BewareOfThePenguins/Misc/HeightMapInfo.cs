@@ -37,7 +37,7 @@ namespace Beware_of_the_Penguins
 			 localPosition.Z < Depth );
 		}
 
-		public Vector3 GetRamdomPositionOffMap( int maxDist )
+		public Vector3 GetRandomPositionOffMap( int maxDist )
 		{
 			var r = _random.Next( 0, maxDist );
 			var r2 = _random.Next( 0, maxDist / 2 );
@@ -58,7 +58,7 @@ namespace Beware_of_the_Penguins
 			}
 
 		}
-		public Vector3 GetRamdomPositionOnMap()
+		public Vector3 GetRandomPositionOnMap()
 		{
 			return new Vector3( (float)_random.Next( (int)_heightmapPosition.X, (int)_heightmapPosition.X + (int)Width ), 0, _random.Next( (int)_heightmapPosition.Z, (int)_heightmapPosition.Z + (int)Depth ) );
 		}
@@ -76,9 +76,9 @@ namespace Beware_of_the_Penguins
 				var yDecimal = ( localPos.Z % Scale ) / Scale;
 
 				var topHeight = MathHelper.Lerp( _heights[ xCoordinate, yCoordinate ], _heights[ xCoordinate + 1, yCoordinate ], xDecimal );
-				var bottomHeigth = MathHelper.Lerp( _heights[ xCoordinate, yCoordinate + 1 ], _heights[ xCoordinate + 1, yCoordinate + 1 ], xDecimal );
+				var bottomHeight = MathHelper.Lerp( _heights[ xCoordinate, yCoordinate + 1 ], _heights[ xCoordinate + 1, yCoordinate + 1 ], xDecimal );
 
-				return MathHelper.Lerp( topHeight, bottomHeigth, yDecimal );
+				return MathHelper.Lerp( topHeight, bottomHeight, yDecimal );
 			}
 
 			return -340;

@@ -31,7 +31,7 @@ namespace Beware_of_the_Penguins
 		public float Mass = 1;   
   
 		public Vector3 Velocity = Vector3.Zero;  
-		public float RunMultiplyer = 1.0f;
+		public float RunMultiplier = 1.0f;
 		public float Health = 1.0f;
 		public float Stamina = 1.0f;
 		public float WalkForce = 1.0f;
@@ -112,7 +112,7 @@ namespace Beware_of_the_Penguins
 			}
 		}
 
-		public bool CheckCollisionWithBouningObject( ModelObject modelObject )
+		public bool CheckCollisionWithBoundingObject( ModelObject modelObject )
 		{
 			var b = false;
 
@@ -218,7 +218,7 @@ namespace Beware_of_the_Penguins
             Boundingobjects.Add(boundingObject);
         }
 
-		public bool SlidingCollisionWithBouningObject( List<BoundObject> boundingobjects, bool slideOnY = false )
+		public bool SlidingCollisionWithBoundingObject( List<BoundObject> boundingobjects, bool slideOnY = false )
 		{
             var hit = false;
 
