@@ -261,7 +261,7 @@ namespace Beware_of_the_Penguins
 
         private List<SoundEffect> _penguinSounds = new List<SoundEffect>();
 
-        private HeightMapInfo _isLandHeightMapInfo;
+        private HeightMapInfo _islandHeightMapInfo;
 
         private HeightMapInfo _waterHeightMapInfo;
 
@@ -303,7 +303,7 @@ namespace Beware_of_the_Penguins
 
         private String _difficultyString;
 
-        private IAsyncResult _iAsyncResult;
+        private IAsyncResult _messageBoxResult;
 
         #endregion
 
@@ -833,7 +833,7 @@ namespace Beware_of_the_Penguins
             _skyFogWorld = Matrix.Identity;
 
             var terrainTag = (Dictionary<String, Object>)_terrainMap.Tag;
-            _isLandHeightMapInfo = (HeightMapInfo)terrainTag["HeightMapInfo"];
+            _islandHeightMapInfo = (HeightMapInfo)terrainTag["HeightMapInfo"];
             _terrainWorld = Matrix.Identity * Matrix.CreateTranslation(0, 0, 0f);
 
             var waterTag = (Dictionary<String, Object>) _waterMap.Tag;
@@ -891,34 +891,34 @@ namespace Beware_of_the_Penguins
                 _igloos.Add(igloo);
             }
 
-            _igloos[0].Translation = new Vector3(-004, _isLandHeightMapInfo.GetHeight(new Vector3(-004, 0, 116)) + _igloos[0].GroundOffset, 116);
+            _igloos[0].Translation = new Vector3(-004, _islandHeightMapInfo.GetHeight(new Vector3(-004, 0, 116)) + _igloos[0].GroundOffset, 116);
             _igloos[0].RotationAmount = new Vector3(-90, 165, 0);
 
-            _igloos[1].Translation = new Vector3(-200, _isLandHeightMapInfo.GetHeight(new Vector3(-200, 0, 240)) + _igloos[1].GroundOffset, 240);
+            _igloos[1].Translation = new Vector3(-200, _islandHeightMapInfo.GetHeight(new Vector3(-200, 0, 240)) + _igloos[1].GroundOffset, 240);
             _igloos[1].RotationAmount = new Vector3(-90, 270, 0);
 
-            _igloos[2].Translation = new Vector3(-156, _isLandHeightMapInfo.GetHeight(new Vector3(-156, 0, 130)) + _igloos[2].GroundOffset, 130);
+            _igloos[2].Translation = new Vector3(-156, _islandHeightMapInfo.GetHeight(new Vector3(-156, 0, 130)) + _igloos[2].GroundOffset, 130);
             _igloos[2].RotationAmount = new Vector3(-90, 330, 0);
 
-            _igloos[3].Translation = new Vector3(-016, _isLandHeightMapInfo.GetHeight(new Vector3(-016, 0, -121)) + _igloos[3].GroundOffset, -121);
+            _igloos[3].Translation = new Vector3(-016, _islandHeightMapInfo.GetHeight(new Vector3(-016, 0, -121)) + _igloos[3].GroundOffset, -121);
             _igloos[3].RotationAmount = new Vector3(-90, 000, 0);
 
-            _igloos[4].Translation = new Vector3(131, _isLandHeightMapInfo.GetHeight(new Vector3(131, 0, -395)) + _igloos[4].GroundOffset, -395);
+            _igloos[4].Translation = new Vector3(131, _islandHeightMapInfo.GetHeight(new Vector3(131, 0, -395)) + _igloos[4].GroundOffset, -395);
             _igloos[4].RotationAmount = new Vector3(-90, 90, 0);
 
-            _igloos[5].Translation = new Vector3(291, _isLandHeightMapInfo.GetHeight(new Vector3(291, 0, -139)) + _igloos[5].GroundOffset, -139);
+            _igloos[5].Translation = new Vector3(291, _islandHeightMapInfo.GetHeight(new Vector3(291, 0, -139)) + _igloos[5].GroundOffset, -139);
             _igloos[5].RotationAmount = new Vector3(-90, 100, 0);
 
-            _igloos[6].Translation = new Vector3(377, _isLandHeightMapInfo.GetHeight(new Vector3(377, 0, 115)) + _igloos[6].GroundOffset, 115);
+            _igloos[6].Translation = new Vector3(377, _islandHeightMapInfo.GetHeight(new Vector3(377, 0, 115)) + _igloos[6].GroundOffset, 115);
             _igloos[6].RotationAmount = new Vector3(-90, 270, 0);
 
-            _igloos[7].Translation = new Vector3(238, _isLandHeightMapInfo.GetHeight(new Vector3(238, 0, 191)) + _igloos[7].GroundOffset, 191);
+            _igloos[7].Translation = new Vector3(238, _islandHeightMapInfo.GetHeight(new Vector3(238, 0, 191)) + _igloos[7].GroundOffset, 191);
             _igloos[7].RotationAmount = new Vector3(-90, 270, 0);
 
-            _igloos[8].Translation = new Vector3(-272, _isLandHeightMapInfo.GetHeight(new Vector3(-272, 0, -248)) + _igloos[8].GroundOffset, -248);
+            _igloos[8].Translation = new Vector3(-272, _islandHeightMapInfo.GetHeight(new Vector3(-272, 0, -248)) + _igloos[8].GroundOffset, -248);
             _igloos[8].RotationAmount = new Vector3(-90, -90, 0);
 
-            _igloos[9].Translation = new Vector3(104, _isLandHeightMapInfo.GetHeight(new Vector3(104, 0, -254)) + _igloos[9].GroundOffset, -254);
+            _igloos[9].Translation = new Vector3(104, _islandHeightMapInfo.GetHeight(new Vector3(104, 0, -254)) + _igloos[9].GroundOffset, -254);
             _igloos[9].RotationAmount = new Vector3(-90, 000, 0);
             
             foreach (var igloo in _igloos)
@@ -994,7 +994,7 @@ namespace Beware_of_the_Penguins
                 var penguin = new ModelObject();
                 penguin.World = Matrix.Identity;
                 penguin.Radius = 3.5f;
-                penguin.SpawnPosition = _isLandHeightMapInfo.GetRandomPositionOffMap(_random.Next(PenguinSpawnRangeMin, PenguinSpawnRangeMax));
+                penguin.SpawnPosition = _islandHeightMapInfo.GetRandomPositionOffMap(_random.Next(PenguinSpawnRangeMin, PenguinSpawnRangeMax));
                 penguin.Translation = penguin.SpawnPosition;
                 if (i < _startingPenguinCount)
                 {
@@ -1002,7 +1002,7 @@ namespace Beware_of_the_Penguins
                     float angle = MathHelper.ToRadians(_random.Next(0, 360));
                     float positionX = _player.Translation.X + (float)(Math.Cos(angle) * distance);
                     float positionZ = _player.Translation.Z + (float)(Math.Sin(angle) * distance);
-                    float positionY = _isLandHeightMapInfo.GetHeight(new Vector3(positionX, 0, positionZ));
+                    float positionY = _islandHeightMapInfo.GetHeight(new Vector3(positionX, 0, positionZ));
                     penguin.Translation = new Vector3(positionX, positionY, positionZ);
                 }
                 penguin.Active = true;
@@ -1367,15 +1367,15 @@ namespace Beware_of_the_Penguins
                     }
                     else
                     {
-                        _iAsyncResult = Guide.BeginShowMessageBox("Purchase Not Allowed", "The account you are currently signed in with does not allow purchasing content from the Marketplace.", new[] { "Ok" }, 0, MessageBoxIcon.Alert, null, null);
+                        _messageBoxResult = Guide.BeginShowMessageBox("Purchase Not Allowed", "The account you are currently signed in with does not allow purchasing content from the Marketplace.", new[] { "Ok" }, 0, MessageBoxIcon.Alert, null, null);
                     }
                 }
 
-                if (_iAsyncResult != null && _iAsyncResult.IsCompleted)
+                if (_messageBoxResult != null && _messageBoxResult.IsCompleted)
                 {
-                    Guide.EndShowMessageBox(_iAsyncResult);
+                    Guide.EndShowMessageBox(_messageBoxResult);
 
-                    _iAsyncResult = null;
+                    _messageBoxResult = null;
                 }
             }
 
@@ -1492,7 +1492,7 @@ namespace Beware_of_the_Penguins
             _penguinSet = _penguinSet >= _penguinCount ? PenguinSetCount : _penguinSet + PenguinSetCount;
             //Update player
             _player.UpdateJump(gameTime, 1500);
-            _player.ApplyGravity(gameTime, _isLandHeightMapInfo);
+            _player.ApplyGravity(gameTime, _islandHeightMapInfo);
 
             _isUnderWater = _player.IsUnderTerrain(gameTime, _waterHeightMapInfo);
             _isInWater = _player.CheckTerrainCollision(gameTime, _waterHeightMapInfo);
@@ -1571,7 +1571,7 @@ namespace Beware_of_the_Penguins
                     
                     if (i >= _penguinSet - PenguinSetCount && i < _penguinSet)
                     {
-                        modelObject.ApplyGravity(gameTime, _isLandHeightMapInfo);
+                        modelObject.ApplyGravity(gameTime, _islandHeightMapInfo);
 
                         for (var j = i + 1; j < _penguinCount; j++)
                         {
@@ -1669,7 +1669,7 @@ namespace Beware_of_the_Penguins
                         continue;
                     }
 
-                    if (dart.CheckTerrainCollision(gameTime, _isLandHeightMapInfo))
+                    if (dart.CheckTerrainCollision(gameTime, _islandHeightMapInfo))
                     {
                         dart.Active = false;
                         continue;

@@ -11,13 +11,13 @@ namespace Beware_of_the_Penguins
 		protected override HeightMapInfo Read( ContentReader input, HeightMapInfo existingInstance )
 		{
 			var terrainScale = input.ReadSingle();
-			var height = input.ReadInt32();
 			var width = input.ReadInt32();
+			var depth = input.ReadInt32();
 	      
-			var heights = new float[ height, width ];
-			for ( var x = 0; x < height; x++ )
+			var heights = new float[ width, depth ];
+			for ( var x = 0; x < width; x++ )
 			{
-				for ( var y = 0; y < width; y++ )
+				for ( var y = 0; y < depth; y++ )
 				{
 					heights[ x, y ] = input.ReadSingle();
 				}
