@@ -1730,7 +1730,7 @@ namespace Beware_of_the_Penguins
 
             _player.Health = MathHelper.Clamp(_player.Health, 0f, 1f);
             var index = (Int32)((_player.Health * 100) / 10);
-            index = (Int32) MathHelper.Clamp(index, 0, _healthSprites.Count - 1);
+            index = MathHelper.Clamp(index, 0, _healthSprites.Count - 1);
             _currentHealthTexture = _healthSprites[index];
 
             foreach (var healthDrop in _healthDrops.Where(d => d.Active))
@@ -1773,7 +1773,7 @@ namespace Beware_of_the_Penguins
 
             _player.Stamina = MathHelper.Clamp(_player.Stamina, 0.01f, 1f);
             var index = (Int32)((_player.Stamina + .09f) * 100 / 10);
-            index = (Int32) MathHelper.Clamp(index, 0, _staminaSprites.Count - 1);
+            index = MathHelper.Clamp(index, 0, _staminaSprites.Count - 1);
             _currentStaminaTexture = _staminaSprites[index];
 
             foreach (var staminaDrop in _staminaDrops.Where(d => d.Active))
@@ -1971,7 +1971,7 @@ namespace Beware_of_the_Penguins
 
                 position.Y += 5;
 
-                _currentScoreSkip = (Int32)MathHelper.Clamp(_currentScoreSkip, 0, _currentScores.Count - MaxDisplayScores);
+                _currentScoreSkip = MathHelper.Clamp(_currentScoreSkip, 0, _currentScores.Count - MaxDisplayScores);
                 foreach (var score in _currentScores.Skip(_currentScoreSkip).Take(MaxDisplayScores))
                 {
                     position.Y += 25;
@@ -2374,7 +2374,7 @@ namespace Beware_of_the_Penguins
             {
                 var selectedItem = menu.First(i => i.Selected);
                 var index = menu.IndexOf(selectedItem);
-                var newIndex = (Int32)MathHelper.Clamp(index - 1, 0, menu.Count - 1);
+                var newIndex = MathHelper.Clamp(index - 1, 0, menu.Count - 1);
                 var newItem = menu[newIndex];
                 selectedItem.Selected = false;
                 newItem.Selected = true;
@@ -2384,7 +2384,7 @@ namespace Beware_of_the_Penguins
             {
                 var selectedItem = menu.First(i => i.Selected);
                 var index = menu.IndexOf(selectedItem);
-                var newIndex = (Int32)MathHelper.Clamp(index + 1, 0, menu.Count - 1);
+                var newIndex = MathHelper.Clamp(index + 1, 0, menu.Count - 1);
                 var newItem = menu[newIndex];
                 selectedItem.Selected = false;
                 newItem.Selected = true;
@@ -2416,7 +2416,7 @@ namespace Beware_of_the_Penguins
             if (ValidateInput(Buttons.DPadUp) || ValidateInput(Buttons.LeftThumbstickUp))
             {
                 var index = _optionsMenu.IndexOf(selectedItem);
-                var newIndex = (Int32) MathHelper.Clamp(index - 1, 0, _optionsMenu.Count - 1);
+                var newIndex = MathHelper.Clamp(index - 1, 0, _optionsMenu.Count - 1);
                 var newItem = _optionsMenu[newIndex];
                 selectedItem.Selected = false;
                 newItem.Selected = true;
@@ -2425,7 +2425,7 @@ namespace Beware_of_the_Penguins
             if (ValidateInput(Buttons.DPadDown) || ValidateInput(Buttons.LeftThumbstickDown))
             {
                 var index = _optionsMenu.IndexOf(selectedItem);
-                var newIndex = (Int32) MathHelper.Clamp(index + 1, 0, _optionsMenu.Count - 1);
+                var newIndex = MathHelper.Clamp(index + 1, 0, _optionsMenu.Count - 1);
                 var newItem = _optionsMenu[newIndex];
                 selectedItem.Selected = false;
                 newItem.Selected = true;
@@ -2561,7 +2561,7 @@ namespace Beware_of_the_Penguins
             {
                 var selectedItem = _pauseMenu.First(i => i.Selected);
                 var index = _pauseMenu.IndexOf(selectedItem);
-                var newIndex = (Int32)MathHelper.Clamp(index - 1, 0, _pauseMenu.Count - 1);
+                var newIndex = MathHelper.Clamp(index - 1, 0, _pauseMenu.Count - 1);
                 var newItem = _pauseMenu[newIndex];
                 selectedItem.Selected = false;
                 newItem.Selected = true;
@@ -2571,7 +2571,7 @@ namespace Beware_of_the_Penguins
             {
                 var selectedItem = _pauseMenu.First(i => i.Selected);
                 var index = _pauseMenu.IndexOf(selectedItem);
-                var newIndex = (Int32)MathHelper.Clamp(index + 1, 0, _pauseMenu.Count - 1);
+                var newIndex = MathHelper.Clamp(index + 1, 0, _pauseMenu.Count - 1);
                 var newItem = _pauseMenu[newIndex];
                 selectedItem.Selected = false;
                 newItem.Selected = true;

@@ -60,7 +60,7 @@ namespace Beware_of_the_Penguins
 		}
 		public Vector3 GetRandomPositionOnMap()
 		{
-			return new Vector3( (float)_random.Next( (int)_heightmapPosition.X, (int)_heightmapPosition.X + (int)Width ), 0, _random.Next( (int)_heightmapPosition.Z, (int)_heightmapPosition.Z + (int)Depth ) );
+			return new Vector3( _random.Next( (int)_heightmapPosition.X, (int)_heightmapPosition.X + (int)Width ), 0, _random.Next( (int)_heightmapPosition.Z, (int)_heightmapPosition.Z + (int)Depth ) );
 		}
 
 		public float GetHeight( Vector3 position )

@@ -60,11 +60,7 @@ namespace Beware_of_the_Penguins
 		{
 			var h = heightMapInfo.GetHeight( Translation );
 
-			var p = false;
-			if ( Translation.Y < h )
-				p = true;
-
-			return p;
+			return Translation.Y < h;
 		}
 
 		public bool CheckTerrainCollision( GameTime gameTime, HeightMapInfo heightMapInfo )
