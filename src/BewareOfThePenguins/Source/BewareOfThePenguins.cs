@@ -1018,7 +1018,7 @@ namespace Beware_of_the_Penguins
 
             #endregion
 
-            #region Rectangels
+            #region Rectangles
 
             _hudBottomRectangle = new Rectangle
                                       {

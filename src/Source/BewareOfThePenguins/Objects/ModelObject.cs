@@ -110,7 +110,7 @@ namespace Beware_of_the_Penguins
 
 		public bool CheckCollisionWithBoundingObject( ModelObject modelObject )
 		{
-			var b = false;
+			var hit = false;
 
 			if ( modelObject.Boundingobjects.Count != 0 )
 			{
@@ -119,18 +119,18 @@ namespace Beware_of_the_Penguins
                      var dist = Vector3.Distance(t.Center, Translation);
                      var minDist = Radius + t.Radius;
 
-                     b = dist < minDist;
-                     if (b)
+                     hit = dist < minDist;
+                     if (hit)
                          break;
                  }
 			}
 
-			return b;
+			return hit;
 		}
 
 		public bool CheckCollision( ModelObject modelObject )
 		{
-			var b = false;
+			var hit = false;
 
 			if ( Boundingobjects.Count != 0 )
 			{
@@ -139,8 +139,8 @@ namespace Beware_of_the_Penguins
                     var dist = Vector3.Distance(t.Center, Translation);
                     var minDist = Radius + t.Radius;
 
-                    b = dist < minDist;
-                    if (b)
+                    hit = dist < minDist;
+                    if (hit)
                         break;
                 }
 			}
@@ -148,11 +148,11 @@ namespace Beware_of_the_Penguins
 			{
 				var dist = Vector3.Distance( modelObject.Translation, Translation );
 				float minDist = Radius + modelObject.Radius;
-				b = dist < minDist;
+				hit = dist < minDist;
 			}
 
 
-			return b;
+			return hit;
 		}
 		public void UpdateRadarPosition( ModelObject radarCenteredObject, float radarRange, float radarRadius, Vector2 radarCenter )
 		{
