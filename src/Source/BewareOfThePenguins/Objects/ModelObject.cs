@@ -134,15 +134,7 @@ namespace Beware_of_the_Penguins
 
 			if ( Boundingobjects.Count != 0 )
 			{
-                foreach (BoundObject t in Boundingobjects)
-                {
-                    var dist = Vector3.Distance(t.Center, Translation);
-                    var minDist = Radius + t.Radius;
-
-                    hit = dist < minDist;
-                    if (hit)
-                        break;
-                }
+				hit = CheckCollisionWithBoundingObject( this );
 			}
 			else
 			{
